@@ -3,29 +3,26 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Reflection;
-using System.Text;
 using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 
 namespace BepInEx
 {
-    [AttributeUsage(AttributeTargets.Class, AllowMultiple = false, Inherited = false)]
+    [AttributeUsage(AttributeTargets.Class)]
     public class BepInPlugin : Attribute
     {
         public BepInPlugin(string GUID, string Name, string Version)
         {
             this.GUID = GUID;
             this.Name = Name;
-            System.Version parsed;
-            this.Version = System.Version.TryParse(Version, out parsed) ? parsed : null;
+            this.Version = System.Version.TryParse(Version, out System.Version parsed) ? parsed : null;
         }
 
         public string GUID { get; }
-
         public string Name { get; }
-
         public System.Version Version { get; }
     }
 
@@ -38,88 +35,61 @@ namespace BepInEx
         }
 
         public BepInPlugin Metadata { get; }
-
         public string Location { get; }
-
         public BaseUnityPlugin Instance { get; internal set; }
     }
 
     public static class Paths
     {
-        public static string ConfigPath { get; set; } = Path.Combine(AppContext.BaseDirectory, "BepInEx", "config");
+        /// <summary>BepInEx's config folder; the host sets it.</summary>
+        public static string ConfigPath { get; set; }
     }
 
     public abstract class BaseUnityPlugin : UnityEngine.MonoBehaviour
     {
+        /// <summary>As BepInEx does: the plug-in's info from the chain loader, its logger and its .cfg.</summary>
         protected BaseUnityPlugin()
         {
             BepInPlugin metadata = GetType().GetCustomAttribute<BepInPlugin>();
-            if (metadata == null)
-            {
-                throw new InvalidOperationException("Plug-in type " + GetType().FullName + " has no [BepInPlugin] attribute.");
-            }
-
-            PluginInfo info;
-            if (!Chainloader.PluginInfos.TryGetValue(metadata.GUID, out info) || info == null)
-            {
-                // Created outside the chain loader: describe itself without registering.
-                info = new PluginInfo(metadata, GetType().Assembly.Location);
-                info.Instance = this;
-            }
-            Info = info;
-
+            Info = Chainloader.PluginInfos.TryGetValue(metadata.GUID, out PluginInfo info) ? info : new PluginInfo(metadata, GetType().Assembly.Location);
             Logger = new ManualLogSource(metadata.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), true);
         }
 
         public PluginInfo Info { get; }
-
         protected ManualLogSource Logger { get; }
-
         public ConfigFile Config { get; }
     }
 }
 
 namespace BepInEx.Configuration
 {
-    internal interface IBoundEntry
+    public abstract class ConfigEntryBase
     {
-        string Section { get; }
-
-        string Key { get; }
-
-        string Description { get; }
-
-        string ValueText { get; }
-
-        string DefaultText { get; }
+        public string Section { get; internal set; }
+        public string Key { get; internal set; }
+        public string Description { get; internal set; }
+        internal abstract string ValueText { get; }
+        internal abstract string DefaultText { get; }
     }
 
-    public sealed class ConfigEntry<T> : IBoundEntry
+    public sealed class ConfigEntry<T> : ConfigEntryBase
     {
         private readonly ConfigFile _file;
-        private readonly string _section;
-        private readonly string _key;
         private readonly T _defaultValue;
-        private readonly string _description;
         private T _value;
 
-        internal ConfigEntry(ConfigFile file, string section, string key, T defaultValue, string description)
+        internal ConfigEntry(ConfigFile file, T defaultValue)
         {
             _file = file;
-            _section = section;
-            _key = key;
             _defaultValue = defaultValue;
-            _description = description;
             _value = defaultValue;
         }
 
+        /// <summary>Setting the value saves the file.</summary>
         public T Value
         {
-            get
-            {
-                return _value;
-            }
+            get => _value;
             set
             {
                 _value = value;
@@ -127,359 +97,103 @@ namespace BepInEx.Configuration
             }
         }
 
-        string IBoundEntry.Section
-        {
-            get
-            {
-                return _section;
-            }
-        }
-
-        string IBoundEntry.Key
-        {
-            get
-            {
-                return _key;
-            }
-        }
-
-        string IBoundEntry.Description
-        {
-            get
-            {
-                return _description;
-            }
-        }
-
-        string IBoundEntry.ValueText
-        {
-            get
-            {
-                return ConfigFile.ToText(_value);
-            }
-        }
-
-        string IBoundEntry.DefaultText
-        {
-            get
-            {
-                return ConfigFile.ToText(_defaultValue);
-            }
-        }
-
         internal void SetFromText(string text)
         {
-            T parsed;
-            if (ConfigFile.TryFromText(text, out parsed))
+            try
             {
-                _value = parsed;
+                _value = (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture);
+            }
+            catch (FormatException)
+            {
+                // An unreadable value keeps the default.
             }
         }
+
+        internal override string ValueText => ToText(_value);
+        internal override string DefaultText => ToText(_defaultValue);
+
+        private static string ToText(T value) => value is bool b ? (b ? "true" : "false") : Convert.ToString(value, CultureInfo.InvariantCulture);
     }
 
+    /// <summary>
+    /// A plain INI file: [Section] headers, each entry's description and default as comments, then
+    /// "Key = value". Values in the file win over defaults, so a user edits settings there.
+    /// </summary>
     public class ConfigFile
     {
-        private readonly object _sync = new object();
         private readonly string _path;
-        private readonly List<IBoundEntry> _entries = new List<IBoundEntry>();
-        // Values found in the file for keys nothing has bound yet, kept so saving never drops them.
-        private readonly List<KeyValuePair<(string Section, string Key), string>> _unbound = new List<KeyValuePair<(string Section, string Key), string>>();
+        private readonly List<ConfigEntryBase> _entries = new List<ConfigEntryBase>();
+        private readonly Dictionary<(string, string), string> _fileValues = new Dictionary<(string, string), string>();
 
         public ConfigFile(string path, bool saveOnInit)
         {
-            if (path == null)
+            _path = path;
+            if (File.Exists(path))
             {
-                throw new ArgumentNullException(nameof(path));
+                Read();
             }
-            _path = Path.GetFullPath(path);
-            lock (_sync)
+            else if (saveOnInit)
             {
-                if (File.Exists(_path))
-                {
-                    ReadFile();
-                }
-                else if (saveOnInit)
-                {
-                    Save();
-                }
+                Save();
             }
         }
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
-            if (string.IsNullOrWhiteSpace(section))
+            ConfigEntry<T> entry = new ConfigEntry<T>(this, defaultValue) { Section = section, Key = key, Description = description };
+            if (_fileValues.TryGetValue((section, key), out string text))
             {
-                throw new ArgumentException("Section must not be empty.", nameof(section));
+                entry.SetFromText(text);
             }
-            if (string.IsNullOrWhiteSpace(key))
-            {
-                throw new ArgumentException("Key must not be empty.", nameof(key));
-            }
-            if (typeof(T) != typeof(bool) && typeof(T) != typeof(int) && typeof(T) != typeof(float) && typeof(T) != typeof(string))
-            {
-                throw new NotSupportedException("Config type " + typeof(T).FullName + " is not supported.");
-            }
-            section = section.Trim();
-            key = key.Trim();
-
-            lock (_sync)
-            {
-                foreach (IBoundEntry bound in _entries)
-                {
-                    if (bound.Section == section && bound.Key == key)
-                    {
-                        ConfigEntry<T> same = bound as ConfigEntry<T>;
-                        if (same == null)
-                        {
-                            throw new ArgumentException("[" + section + "] " + key + " is already bound with another type.");
-                        }
-                        return same;
-                    }
-                }
-
-                if (File.Exists(_path))
-                {
-                    ReadFile();
-                }
-
-                ConfigEntry<T> entry = new ConfigEntry<T>(this, section, key, defaultValue, description);
-                int index = FindUnbound(section, key);
-                if (index >= 0)
-                {
-                    entry.SetFromText(_unbound[index].Value);
-                    _unbound.RemoveAt(index);
-                }
-                _entries.Add(entry);
-                Save();
-                return entry;
-            }
+            _entries.Add(entry);
+            Save();
+            return entry;
         }
 
-        internal void Save()
-        {
-            lock (_sync)
-            {
-                List<string> sections = new List<string>();
-                foreach (IBoundEntry entry in _entries)
-                {
-                    if (!sections.Contains(entry.Section))
-                    {
-                        sections.Add(entry.Section);
-                    }
-                }
-                foreach (KeyValuePair<(string Section, string Key), string> pair in _unbound)
-                {
-                    if (!sections.Contains(pair.Key.Section))
-                    {
-                        sections.Add(pair.Key.Section);
-                    }
-                }
-                sections.Sort(StringComparer.Ordinal);
-
-                StringBuilder text = new StringBuilder();
-                foreach (string section in sections)
-                {
-                    if (text.Length > 0)
-                    {
-                        text.AppendLine();
-                    }
-                    text.Append('[').Append(section).Append(']').AppendLine();
-                    foreach (IBoundEntry entry in _entries)
-                    {
-                        if (entry.Section != section)
-                        {
-                            continue;
-                        }
-                        text.AppendLine();
-                        if (!string.IsNullOrEmpty(entry.Description))
-                        {
-                            foreach (string line in entry.Description.Replace("\r\n", "\n").Split('\n'))
-                            {
-                                text.Append("## ").Append(line).AppendLine();
-                            }
-                        }
-                        text.Append("# Default value: ").Append(entry.DefaultText).AppendLine();
-                        text.Append(entry.Key).Append(" = ").Append(entry.ValueText).AppendLine();
-                    }
-                    foreach (KeyValuePair<(string Section, string Key), string> pair in _unbound)
-                    {
-                        if (pair.Key.Section != section)
-                        {
-                            continue;
-                        }
-                        text.AppendLine();
-                        text.Append(pair.Key.Key).Append(" = ").Append(pair.Value).AppendLine();
-                    }
-                }
-
-                string directory = Path.GetDirectoryName(_path);
-                if (!string.IsNullOrEmpty(directory))
-                {
-                    Directory.CreateDirectory(directory);
-                }
-                File.WriteAllText(_path, text.ToString(), new UTF8Encoding(false));
-            }
-        }
-
-        // Reads every "Key = value" line of the file; keys already bound keep their live value.
-        private void ReadFile()
+        private void Read()
         {
             string section = string.Empty;
-            foreach (string rawLine in File.ReadAllLines(_path))
+            foreach (string raw in File.ReadAllLines(_path))
             {
-                string line = rawLine.Trim();
-                if (line.Length == 0 || line.StartsWith("#", StringComparison.Ordinal))
-                {
-                    continue;
-                }
-                if (line.StartsWith("[", StringComparison.Ordinal) && line.EndsWith("]", StringComparison.Ordinal))
+                string line = raw.Trim();
+                if (line.StartsWith("[") && line.EndsWith("]"))
                 {
                     section = line.Substring(1, line.Length - 2).Trim();
-                    continue;
                 }
-                int equals = line.IndexOf('=');
-                if (equals <= 0)
+                else if (!line.StartsWith("#") && line.IndexOf('=') > 0)
                 {
-                    continue;
-                }
-                string key = line.Substring(0, equals).Trim();
-                string value = line.Substring(equals + 1).Trim();
-                if (key.Length == 0 || IsBound(section, key))
-                {
-                    continue;
-                }
-                int index = FindUnbound(section, key);
-                KeyValuePair<(string Section, string Key), string> pair = new KeyValuePair<(string Section, string Key), string>((section, key), value);
-                if (index >= 0)
-                {
-                    _unbound[index] = pair;
-                }
-                else
-                {
-                    _unbound.Add(pair);
+                    int eq = line.IndexOf('=');
+                    _fileValues[(section, line.Substring(0, eq).Trim())] = line.Substring(eq + 1).Trim();
                 }
             }
         }
 
-        private bool IsBound(string section, string key)
+        /// <summary>Writes every bound entry; values of keys not bound yet are kept.</summary>
+        internal void Save()
         {
-            foreach (IBoundEntry entry in _entries)
+            foreach (ConfigEntryBase entry in _entries)
             {
-                if (entry.Section == section && entry.Key == key)
+                _fileValues[(entry.Section, entry.Key)] = entry.ValueText;
+            }
+            List<string> lines = new List<string>();
+            foreach (string section in _fileValues.Keys.Select(k => k.Item1).Distinct().OrderBy(s => s, StringComparer.Ordinal))
+            {
+                lines.Add($"[{section}]");
+                foreach (KeyValuePair<(string, string), string> pair in _fileValues.Where(p => p.Key.Item1 == section))
                 {
-                    return true;
-                }
-            }
-            return false;
-        }
-
-        private int FindUnbound(string section, string key)
-        {
-            for (int i = 0; i < _unbound.Count; i++)
-            {
-                if (_unbound[i].Key.Section == section && _unbound[i].Key.Key == key)
-                {
-                    return i;
-                }
-            }
-            return -1;
-        }
-
-        internal static string ToText<T>(T value)
-        {
-            object boxed = value;
-            if (boxed is bool b)
-            {
-                return b ? "true" : "false";
-            }
-            if (boxed is int i)
-            {
-                return i.ToString(CultureInfo.InvariantCulture);
-            }
-            if (boxed is float f)
-            {
-                return f.ToString(CultureInfo.InvariantCulture);
-            }
-            string s = boxed as string;
-            if (s == null)
-            {
-                return string.Empty;
-            }
-            // Escapes keep a multi-line string on its one "Key = value" line.
-            return s.Replace("\\", "\\\\").Replace("\r", "\\r").Replace("\n", "\\n");
-        }
-
-        internal static bool TryFromText<T>(string text, out T value)
-        {
-            value = default(T);
-            object parsed = null;
-            if (typeof(T) == typeof(bool))
-            {
-                bool b;
-                if (bool.TryParse(text, out b))
-                {
-                    parsed = b;
-                }
-            }
-            else if (typeof(T) == typeof(int))
-            {
-                int i;
-                if (int.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out i))
-                {
-                    parsed = i;
-                }
-            }
-            else if (typeof(T) == typeof(float))
-            {
-                float f;
-                if (float.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out f))
-                {
-                    parsed = f;
-                }
-            }
-            else if (typeof(T) == typeof(string))
-            {
-                parsed = Unescape(text);
-            }
-            if (parsed == null)
-            {
-                return false;
-            }
-            value = (T)parsed;
-            return true;
-        }
-
-        private static string Unescape(string text)
-        {
-            StringBuilder result = new StringBuilder(text.Length);
-            for (int i = 0; i < text.Length; i++)
-            {
-                char c = text[i];
-                if (c == '\\' && i + 1 < text.Length)
-                {
-                    char next = text[i + 1];
-                    if (next == 'n')
+                    ConfigEntryBase entry = _entries.FirstOrDefault(e => e.Section == section && e.Key == pair.Key.Item2);
+                    lines.Add(string.Empty);
+                    if (entry != null)
                     {
-                        result.Append('\n');
-                        i++;
-                        continue;
+                        lines.Add("## " + entry.Description);
+                        lines.Add("# Default value: " + entry.DefaultText);
                     }
-                    if (next == 'r')
-                    {
-                        result.Append('\r');
-                        i++;
-                        continue;
-                    }
-                    if (next == '\\')
-                    {
-                        result.Append('\\');
-                        i++;
-                        continue;
-                    }
+                    lines.Add($"{pair.Key.Item2} = {pair.Value}");
                 }
-                result.Append(c);
+                lines.Add(string.Empty);
             }
-            return result.ToString();
+            Directory.CreateDirectory(Path.GetDirectoryName(_path));
+            File.WriteAllLines(_path, lines);
         }
     }
 }
@@ -509,9 +223,7 @@ namespace BepInEx.Logging
         }
 
         public object Data { get; }
-
         public LogLevel Level { get; }
-
         public ManualLogSource Source { get; }
     }
 
@@ -520,6 +232,7 @@ namespace BepInEx.Logging
         public static ICollection<ILogListener> Listeners { get; } = new List<ILogListener>();
     }
 
+    /// <summary>Writes each entry to the console and hands it to every listener.</summary>
     public class ManualLogSource
     {
         public ManualLogSource(string sourceName)
@@ -529,37 +242,18 @@ namespace BepInEx.Logging
 
         public string SourceName { get; }
 
-        public void LogInfo(object data)
-        {
-            Log(LogLevel.Info, data);
-        }
-
-        public void LogWarning(object data)
-        {
-            Log(LogLevel.Warning, data);
-        }
-
-        public void LogError(object data)
-        {
-            Log(LogLevel.Error, data);
-        }
-
-        public void LogDebug(object data)
-        {
-            Log(LogLevel.Debug, data);
-        }
+        public void LogInfo(object data) => Log(LogLevel.Info, data);
+        public void LogWarning(object data) => Log(LogLevel.Warning, data);
+        public void LogError(object data) => Log(LogLevel.Error, data);
+        public void LogDebug(object data) => Log(LogLevel.Debug, data);
 
         private void Log(LogLevel level, object data)
         {
-            string line = string.Format(CultureInfo.InvariantCulture, "[{0,-7}:{1}] {2}", level, SourceName, data);
-            Console.Out.WriteLine(line);
-
+            Console.Out.WriteLine($"[{level,-7}:{SourceName}] {data}");
             LogEventArgs eventArgs = new LogEventArgs(data, level, this);
-            ILogListener[] listeners = new ILogListener[Logger.Listeners.Count];
-            Logger.Listeners.CopyTo(listeners, 0);
-            foreach (ILogListener listener in listeners)
+            foreach (ILogListener listener in Logger.Listeners.ToArray())
             {
-                listener?.LogEvent(this, eventArgs);
+                listener.LogEvent(this, eventArgs);
             }
         }
     }
@@ -573,40 +267,23 @@ namespace BepInEx.Bootstrap
 
         public static Dictionary<string, PluginInfo> PluginInfos { get; } = new Dictionary<string, PluginInfo>();
 
+        /// <summary>
+        /// Loads a plug-in as BepInEx does: its info is registered, then the plug-in component is
+        /// added to the kept manager object, so Unity runs its Awake.
+        /// </summary>
         public static BaseUnityPlugin LoadPlugin(Type pluginType)
         {
-            if (pluginType == null)
-            {
-                throw new ArgumentNullException(nameof(pluginType));
-            }
-            if (!typeof(BaseUnityPlugin).IsAssignableFrom(pluginType) || pluginType.IsAbstract)
-            {
-                throw new ArgumentException(pluginType.FullName + " is not a concrete BaseUnityPlugin.", nameof(pluginType));
-            }
-            BepInPlugin metadata = pluginType.GetCustomAttribute<BepInPlugin>();
-            if (metadata == null)
-            {
-                throw new InvalidOperationException("Plug-in type " + pluginType.FullName + " has no [BepInPlugin] attribute.");
-            }
-
-            PluginInfo existing;
-            if (PluginInfos.TryGetValue(metadata.GUID, out existing) && existing != null && existing.Instance != null)
-            {
-                throw new InvalidOperationException("Plug-in " + metadata.GUID + " is already loaded.");
-            }
-
+            BepInPlugin metadata = pluginType.GetCustomAttribute<BepInPlugin>()
+                ?? throw new InvalidOperationException(pluginType.FullName + " has no [BepInPlugin] attribute.");
             PluginInfo info = new PluginInfo(metadata, pluginType.Assembly.Location);
             PluginInfos[metadata.GUID] = info;
-
             if (_manager == null)
             {
                 _manager = new UnityEngine.GameObject("BepInEx_Manager");
                 UnityEngine.Object.DontDestroyOnLoad(_manager);
             }
-
-            BaseUnityPlugin plugin = (BaseUnityPlugin)_manager.AddComponent(pluginType);
-            info.Instance = plugin;
-            return plugin;
+            info.Instance = (BaseUnityPlugin)_manager.AddComponent(pluginType);
+            return info.Instance;
         }
     }
 }
