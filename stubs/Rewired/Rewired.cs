@@ -1,8 +1,6 @@
 // Stand-in for the host (Rewired): players, joysticks with buttons and templates, and per-frame "just pressed" state.
-using System;
 using System.Collections.Generic;
-using System.Collections.ObjectModel;
-using System.Threading;
+using System.Linq;
 
 namespace Rewired
 {
@@ -15,22 +13,16 @@ namespace Rewired
 
     public static class ReInput
     {
-        private static long _pressSequence;
-
-        public static bool isReady
-        {
-            get
-            {
-                return true;
-            }
-        }
+        public static bool isReady => true;
 
         public static ControllerHelper controllers { get; } = new ControllerHelper();
 
         public static PlayerHelper players { get; } = new PlayerHelper();
 
-        // Called by the frame loop at the start of every frame: presses made since the last frame
-        // become "just pressed" for this frame, and last frame's ones are cleared.
+        /// <summary>
+        /// Called by the frame loop at the start of every frame: presses made since the last frame
+        /// become "just pressed" for this frame, and last frame's are cleared.
+        /// </summary>
         internal static void OnFrameStart()
         {
             foreach (Joystick joystick in controllers.Joysticks)
@@ -39,55 +31,25 @@ namespace Rewired
             }
             foreach (Player player in players.All)
             {
-                player.UpdateLastActiveController();
+                player.controllers.NoteActivity();
             }
-        }
-
-        internal static long NextPressSequence()
-        {
-            return Interlocked.Increment(ref _pressSequence);
         }
 
         public sealed class ControllerHelper
         {
             private readonly List<Joystick> _joysticks = new List<Joystick>();
-            private readonly ReadOnlyCollection<Joystick> _joysticksView;
 
-            internal ControllerHelper()
-            {
-                _joysticksView = _joysticks.AsReadOnly();
-            }
+            public IList<Joystick> Joysticks => _joysticks;
 
-            public IList<Joystick> Joysticks
-            {
-                get
-                {
-                    return _joysticksView;
-                }
-            }
+            public void AddJoystick(Joystick joystick) => _joysticks.Add(joystick);
 
-            public void AddJoystick(Joystick joystick)
-            {
-                if (joystick == null)
-                {
-                    throw new ArgumentNullException(nameof(joystick));
-                }
-                if (!_joysticks.Contains(joystick))
-                {
-                    _joysticks.Add(joystick);
-                }
-            }
-
+            /// <summary>A disconnected joystick leaves every player too.</summary>
             public void RemoveJoystick(Joystick joystick)
             {
-                if (joystick == null || !_joysticks.Remove(joystick))
-                {
-                    return;
-                }
-                joystick.ClearState();
+                _joysticks.Remove(joystick);
                 foreach (Player player in players.All)
                 {
-                    player.controllers.RemoveJoystick(joystick);
+                    player.controllers.Joysticks.Remove(joystick);
                 }
             }
         }
@@ -95,28 +57,15 @@ namespace Rewired
         public sealed class PlayerHelper
         {
             private readonly Dictionary<int, Player> _players = new Dictionary<int, Player>();
-            private readonly List<Player> _all = new List<Player>();
 
-            internal PlayerHelper()
-            {
-            }
-
-            internal IList<Player> All
-            {
-                get
-                {
-                    return _all;
-                }
-            }
+            internal IEnumerable<Player> All => _players.Values;
 
             public Player GetPlayer(int playerId)
             {
-                Player player;
-                if (!_players.TryGetValue(playerId, out player))
+                if (!_players.TryGetValue(playerId, out Player player))
                 {
                     player = new Player();
-                    _players.Add(playerId, player);
-                    _all.Add(player);
+                    _players[playerId] = player;
                 }
                 return player;
             }
@@ -127,111 +76,40 @@ namespace Rewired
     {
         private readonly Dictionary<int, List<int>> _actionElements = new Dictionary<int, List<int>>();
 
-        internal Player()
-        {
-            controllers = new ControllerHelper();
-        }
+        public ControllerHelper controllers { get; } = new ControllerHelper();
 
-        public ControllerHelper controllers { get; }
-
+        /// <summary>The host maps an action to a joystick button; there are no default maps.</summary>
         public void MapAction(int actionId, int elementId)
         {
-            List<int> elements;
-            if (!_actionElements.TryGetValue(actionId, out elements))
+            if (!_actionElements.TryGetValue(actionId, out List<int> elements))
             {
                 elements = new List<int>();
-                _actionElements.Add(actionId, elements);
+                _actionElements[actionId] = elements;
             }
-            if (!elements.Contains(elementId))
-            {
-                elements.Add(elementId);
-            }
+            elements.Add(elementId);
         }
 
         public bool GetButtonDown(int actionId)
         {
-            List<int> elements;
-            if (!_actionElements.TryGetValue(actionId, out elements))
-            {
-                return false;
-            }
-            foreach (Joystick joystick in controllers.Joysticks)
-            {
-                foreach (int elementId in elements)
-                {
-                    if (joystick.GetButtonDownById(elementId))
-                    {
-                        return true;
-                    }
-                }
-            }
-            return false;
-        }
-
-        internal void UpdateLastActiveController()
-        {
-            controllers.UpdateLastActive();
+            return _actionElements.TryGetValue(actionId, out List<int> elements)
+                && controllers.Joysticks.Any(j => elements.Any(j.GetButtonDownById));
         }
 
         public sealed class ControllerHelper
         {
-            private readonly List<Joystick> _joysticks = new List<Joystick>();
-            private readonly ReadOnlyCollection<Joystick> _joysticksView;
             private Joystick _lastActive;
 
-            internal ControllerHelper()
-            {
-                _joysticksView = _joysticks.AsReadOnly();
-            }
+            public IList<Joystick> Joysticks { get; } = new List<Joystick>();
 
-            public IList<Joystick> Joysticks
-            {
-                get
-                {
-                    return _joysticksView;
-                }
-            }
+            public void AddController(Joystick joystick) => Joysticks.Add(joystick);
 
-            public void AddController(Joystick joystick)
-            {
-                if (joystick == null)
-                {
-                    throw new ArgumentNullException(nameof(joystick));
-                }
-                if (!_joysticks.Contains(joystick))
-                {
-                    _joysticks.Add(joystick);
-                }
-            }
+            /// <summary>The joystick of this player whose button was pressed most recently.</summary>
+            public Controller GetLastActiveController() => _lastActive;
 
-            public Controller GetLastActiveController()
+            internal void NoteActivity()
             {
-                return _lastActive;
-            }
-
-            internal void RemoveJoystick(Joystick joystick)
-            {
-                _joysticks.Remove(joystick);
-                if (_lastActive == joystick)
-                {
-                    _lastActive = null;
-                }
-            }
-
-            internal void UpdateLastActive()
-            {
-                Joystick latest = null;
-                foreach (Joystick joystick in _joysticks)
-                {
-                    if (joystick.PressedThisFrame && (latest == null || joystick.LastPressSequence > latest.LastPressSequence))
-                    {
-                        latest = joystick;
-                    }
-                }
-                if (latest != null)
-                {
-                    _lastActive = latest;
-                }
+                Joystick active = Joysticks.FirstOrDefault(j => j.Buttons.Any(b => b.justPressed));
+                if (active != null) _lastActive = active;
             }
         }
     }
@@ -245,43 +123,23 @@ namespace Rewired
         }
 
         public int id { get; }
-
         public string name { get; }
     }
 
     public abstract class Controller
     {
-        private readonly ReadOnlyCollection<Button> _buttons;
-
         protected Controller(ControllerType type, string name, string hardwareName, string[] buttonNames)
         {
             this.type = type;
             this.name = name;
             this.hardwareName = hardwareName;
-            List<Button> buttons = new List<Button>();
-            if (buttonNames != null)
-            {
-                for (int i = 0; i < buttonNames.Length; i++)
-                {
-                    buttons.Add(new Button(new ControllerElementIdentifier(i, buttonNames[i])));
-                }
-            }
-            _buttons = buttons.AsReadOnly();
+            Buttons = buttonNames.Select((n, i) => new Button(new ControllerElementIdentifier(i, n))).ToList();
         }
 
         public ControllerType type { get; }
-
         public string name { get; }
-
         public string hardwareName { get; }
-
-        public IList<Button> Buttons
-        {
-            get
-            {
-                return _buttons;
-            }
-        }
+        public IList<Button> Buttons { get; }
 
         public sealed class Button
         {
@@ -291,113 +149,38 @@ namespace Rewired
             }
 
             public bool justPressed { get; internal set; }
-
             public ControllerElementIdentifier elementIdentifier { get; }
         }
     }
 
+    /// <summary>Button i has element id i and the i-th name.</summary>
     public sealed class Joystick : Controller
     {
-        private readonly object _pendingSync = new object();
-        private readonly List<KeyValuePair<int, long>> _pendingPresses = new List<KeyValuePair<int, long>>();
-        private readonly List<IControllerTemplate> _templates = new List<IControllerTemplate>();
-        private readonly ReadOnlyCollection<IControllerTemplate> _templatesView;
+        private readonly HashSet<int> _pending = new HashSet<int>();
 
         public Joystick(string name, string hardwareName, params string[] buttonNames)
             : base(ControllerType.Joystick, name, hardwareName, buttonNames)
         {
-            _templatesView = _templates.AsReadOnly();
         }
 
-        public int buttonCount
-        {
-            get
-            {
-                return Buttons.Count;
-            }
-        }
+        public int buttonCount => Buttons.Count;
+        public int templateCount => Templates.Count;
+        public IList<IControllerTemplate> Templates { get; } = new List<IControllerTemplate>();
 
-        public int templateCount
-        {
-            get
-            {
-                return _templates.Count;
-            }
-        }
+        public void AddTemplate(IControllerTemplate template) => Templates.Add(template);
 
-        public IList<IControllerTemplate> Templates
-        {
-            get
-            {
-                return _templatesView;
-            }
-        }
+        public bool GetButtonDownById(int elementId) => elementId >= 0 && elementId < Buttons.Count && Buttons[elementId].justPressed;
 
-        internal bool PressedThisFrame { get; private set; }
-
-        internal long LastPressSequence { get; private set; }
-
-        public void AddTemplate(IControllerTemplate template)
-        {
-            if (template == null)
-            {
-                throw new ArgumentNullException(nameof(template));
-            }
-            _templates.Add(template);
-        }
-
-        public bool GetButtonDownById(int elementId)
-        {
-            return elementId >= 0 && elementId < Buttons.Count && Buttons[elementId].justPressed;
-        }
-
-        // The press shows at the start of the next frame and lasts that frame only.
-        public void PressButton(int elementId)
-        {
-            if (elementId < 0 || elementId >= Buttons.Count)
-            {
-                throw new ArgumentOutOfRangeException(nameof(elementId), "Joystick '" + name + "' has no button " + elementId + ".");
-            }
-            lock (_pendingSync)
-            {
-                _pendingPresses.Add(new KeyValuePair<int, long>(elementId, ReInput.NextPressSequence()));
-            }
-        }
+        /// <summary>The host presses a button; it is just pressed during the next frame only.</summary>
+        public void PressButton(int elementId) => _pending.Add(elementId);
 
         internal void Latch()
         {
-            ClearPressed();
-            lock (_pendingSync)
+            for (int i = 0; i < Buttons.Count; i++)
             {
-                foreach (KeyValuePair<int, long> press in _pendingPresses)
-                {
-                    Buttons[press.Key].justPressed = true;
-                    PressedThisFrame = true;
-                    if (press.Value > LastPressSequence)
-                    {
-                        LastPressSequence = press.Value;
-                    }
-                }
-                _pendingPresses.Clear();
+                Buttons[i].justPressed = _pending.Contains(i);
             }
-        }
-
-        internal void ClearState()
-        {
-            ClearPressed();
-            lock (_pendingSync)
-            {
-                _pendingPresses.Clear();
-            }
-        }
-
-        private void ClearPressed()
-        {
-            foreach (Button button in Buttons)
-            {
-                button.justPressed = false;
-            }
-            PressedThisFrame = false;
+            _pending.Clear();
         }
     }
 
@@ -414,38 +197,22 @@ namespace Rewired
     public interface IControllerTemplateButton : IControllerTemplateElement
     {
         bool exists { get; }
-
         bool justPressed { get; }
     }
 
+    /// <summary>A gamepad layout: descriptive button names over a joystick's elements.</summary>
     public sealed class GamepadTemplate : IControllerTemplate
     {
         private readonly Joystick _joystick;
-        private readonly List<IControllerTemplateElement> _elements = new List<IControllerTemplateElement>();
-        private readonly ReadOnlyCollection<IControllerTemplateElement> _elementsView;
 
         public GamepadTemplate(Joystick joystick)
         {
-            if (joystick == null)
-            {
-                throw new ArgumentNullException(nameof(joystick));
-            }
             _joystick = joystick;
-            _elementsView = _elements.AsReadOnly();
         }
 
-        public IList<IControllerTemplateElement> elements
-        {
-            get
-            {
-                return _elementsView;
-            }
-        }
+        public IList<IControllerTemplateElement> elements { get; } = new List<IControllerTemplateElement>();
 
-        public void AddButton(string descriptiveName, int elementId)
-        {
-            _elements.Add(new TemplateButton(_joystick, descriptiveName, elementId));
-        }
+        public void AddButton(string descriptiveName, int elementId) => elements.Add(new TemplateButton(_joystick, descriptiveName, elementId));
 
         private sealed class TemplateButton : IControllerTemplateButton
         {
@@ -460,22 +227,8 @@ namespace Rewired
             }
 
             public string descriptiveName { get; }
-
-            public bool exists
-            {
-                get
-                {
-                    return _elementId >= 0 && _elementId < _joystick.buttonCount;
-                }
-            }
-
-            public bool justPressed
-            {
-                get
-                {
-                    return _joystick.GetButtonDownById(_elementId);
-                }
-            }
+            public bool exists => _elementId >= 0 && _elementId < _joystick.buttonCount;
+            public bool justPressed => _joystick.GetButtonDownById(_elementId);
         }
     }
 }

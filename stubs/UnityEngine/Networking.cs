@@ -1,11 +1,11 @@
 // Stand-in for the host (Unity): the server flag and the binary writer/reader of UnityEngine.Networking.
 using System.IO;
-using System.Text;
 
 namespace UnityEngine.Networking
 {
     public static class NetworkServer
     {
+        /// <summary>True on the machine that hosts the session; the host's flow sets it.</summary>
         public static bool active { get; set; }
     }
 
@@ -16,44 +16,12 @@ namespace UnityEngine.Networking
 
         public NetworkWriter()
         {
-            _writer = new BinaryWriter(_stream, new UTF8Encoding(false));
+            _writer = new BinaryWriter(_stream);
         }
 
-        public void Write(int value)
-        {
-            _writer.Write(value);
-        }
-
-        public void Write(uint value)
-        {
-            _writer.Write(value);
-        }
-
-        public void Write(ulong value)
-        {
-            _writer.Write(value);
-        }
-
-        public void Write(byte value)
-        {
-            _writer.Write(value);
-        }
-
-        public void Write(bool value)
-        {
-            _writer.Write(value);
-        }
-
-        public void Write(string value)
-        {
-            // A null string goes out as an empty one.
-            _writer.Write(value ?? string.Empty);
-        }
-
-        public void Write(float value)
-        {
-            _writer.Write(value);
-        }
+        public void Write(int value) => _writer.Write(value);
+        public void Write(uint value) => _writer.Write(value);
+        public void Write(string value) => _writer.Write(value ?? string.Empty);
 
         public byte[] ToArray()
         {
@@ -68,42 +36,11 @@ namespace UnityEngine.Networking
 
         public NetworkReader(byte[] buffer)
         {
-            _reader = new BinaryReader(new MemoryStream(buffer, false), new UTF8Encoding(false));
+            _reader = new BinaryReader(new MemoryStream(buffer, false));
         }
 
-        public int ReadInt32()
-        {
-            return _reader.ReadInt32();
-        }
-
-        public uint ReadUInt32()
-        {
-            return _reader.ReadUInt32();
-        }
-
-        public ulong ReadUInt64()
-        {
-            return _reader.ReadUInt64();
-        }
-
-        public byte ReadByte()
-        {
-            return _reader.ReadByte();
-        }
-
-        public bool ReadBoolean()
-        {
-            return _reader.ReadBoolean();
-        }
-
-        public string ReadString()
-        {
-            return _reader.ReadString();
-        }
-
-        public float ReadSingle()
-        {
-            return _reader.ReadSingle();
-        }
+        public int ReadInt32() => _reader.ReadInt32();
+        public uint ReadUInt32() => _reader.ReadUInt32();
+        public string ReadString() => _reader.ReadString();
     }
 }
