@@ -54,14 +54,11 @@ namespace RoR2
     public class EquipmentDef : ScriptableObject
     {
         public EquipmentIndex equipmentIndex = EquipmentIndex.None;
-        public float cooldown = 45f;
     }
 
     public static class EquipmentCatalog
     {
         private static EquipmentDef[] _defs = Array.Empty<EquipmentDef>();
-
-        public static int equipmentCount => _defs.Length;
 
         public static void SetEquipmentDefs(EquipmentDef[] defs)
         {
@@ -101,7 +98,6 @@ namespace RoR2
 
         public static BodyIndex FindBodyIndex(string bodyName) => Find(bodyName, StringComparison.Ordinal);
         public static BodyIndex FindBodyIndexCaseInsensitive(string bodyName) => Find(bodyName, StringComparison.OrdinalIgnoreCase);
-        public static BodyIndex FindBodyIndex(GameObject bodyObject) => bodyObject != null ? FindBodyIndex(bodyObject.name.Replace("(Clone)", "")) : BodyIndex.None;
 
         private static BodyIndex Find(string bodyName, StringComparison comparison)
         {

@@ -437,8 +437,6 @@ namespace RoR2
 
         public ulong GetTeamExperience(TeamIndex team) => team >= 0 ? _experience[(int)team] : 0UL;
 
-        public void GiveTeamExperience(TeamIndex team, ulong experience) => _experience[(int)team] += experience;
-
         public void SetTeamExperience(TeamIndex team, ulong experience) => _experience[(int)team] = experience;
     }
 
@@ -480,7 +478,6 @@ namespace RoR2
         public GameModeIndex gameModeIndex = GameModeIndex.Invalid;
         public DifficultyIndex selectedDifficulty = DifficultyIndex.Normal;
         public SceneDef nextStageScene;
-        public bool isGameOverServer;
 
         private int _stageClearCountAtLoopStart;
         private float _runStopwatch;
@@ -496,10 +493,6 @@ namespace RoR2
         public float GetRunStopwatch() => _runStopwatch;
 
         public void SetRunStopwatch(float t) => _runStopwatch = t;
-
-        public bool GetEventFlag(string name) => eventFlags.Contains(name);
-
-        public void SetEventFlag(string name) => eventFlags.Add(name);
 
         protected virtual void Awake()
         {
@@ -585,7 +578,6 @@ namespace RoR2
         /// <summary>The run is lost: clients hear of it, and the game returns to the main menu.</summary>
         public void BeginGameOver()
         {
-            isGameOverServer = true;
             OnClientGameOver();
             NetworkManagerSystem.ShowMainMenu();
         }

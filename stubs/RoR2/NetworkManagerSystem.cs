@@ -252,14 +252,13 @@ namespace RoR2
 
         public GameModeIndex gameModeIndex = GameModeIndex.Invalid;
         public RuleBook ruleBook = new RuleBook();
-        public float lobbyOpenedTime;
 
         private void Awake() => instance = this;
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private void Start()
         {
-            lobbyOpenedTime = Time.unscaledTime;
+            // The lobby is open; the stand-in has nothing more to set up here.
         }
 
         /// <summary>Only the host launches.</summary>

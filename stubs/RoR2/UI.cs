@@ -70,8 +70,6 @@ namespace RoR2.UI
     {
         public MPEventSystem eventSystem;
         public bool fallBackToMainEventSystem;
-
-        public MPEventSystem resolvedEventSystem => eventSystem != null ? eventSystem : (fallBackToMainEventSystem ? MPEventSystemManager.primaryEventSystem : null);
     }
 
     public class UILayer : ScriptableObject

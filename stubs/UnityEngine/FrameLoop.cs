@@ -17,10 +17,7 @@ namespace UnityEngine
     public enum KeyCode
     {
         None = 0,
-        Return = 13,
         Escape = 27,
-        Space = 32,
-        JoystickButton0 = 330,
         JoystickButton1 = 331,
         JoystickButton2 = 332,
         JoystickButton3 = 333,
@@ -90,12 +87,6 @@ namespace UnityEngine
             _pixels[y * width + x] = color;
         }
 
-        public Color GetPixel(int x, int y)
-        {
-            if (!_readable) throw new InvalidOperationException("Texture is not readable.");
-            return _pixels[y * width + x];
-        }
-
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable)
         {
             if (makeNoLongerReadable) _readable = false;
@@ -104,8 +95,6 @@ namespace UnityEngine
 
     public static class Application
     {
-        public static bool isPlaying => true;
-
         /// <summary>OnApplicationQuit reaches every behaviour, then every object is destroyed.</summary>
         public static void Quit()
         {

@@ -24,8 +24,6 @@ namespace UnityEngine
             set => _name = value;
         }
 
-        public int GetInstanceID() => _instanceId;
-
         /// <summary>A destroyed object compares equal to null, as in Unity.</summary>
         public static bool operator ==(Object a, Object b)
         {
@@ -70,12 +68,6 @@ namespace UnityEngine
         public static GameObject Instantiate(GameObject original) => Lifecycle.Clone(original, null);
 
         public static GameObject Instantiate(GameObject original, Transform parent, bool instantiateInWorldSpace) => Lifecycle.Clone(original, parent);
-
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Component
-        {
-            GameObject copy = Lifecycle.Clone(original.gameObject, parent);
-            return copy.GetComponent<T>();
-        }
     }
 
     public sealed class GameObject : Object
@@ -84,10 +76,6 @@ namespace UnityEngine
         [NonSerialized] internal bool activeFlag = true;
         [NonSerialized] internal bool isPrefab;
         [NonSerialized] internal bool persistent;
-
-        public GameObject() : this("New Game Object")
-        {
-        }
 
         public GameObject(string name, params Type[] components) : this(name, Array.IndexOf(components, typeof(RectTransform)) >= 0, false)
         {
@@ -296,14 +284,6 @@ namespace UnityEngine
             if (routine != null)
             {
                 routine.done = true;
-            }
-        }
-
-        public void StopAllCoroutines()
-        {
-            foreach (Coroutine c in Lifecycle.Coroutines)
-            {
-                if (c.owner == this) c.done = true;
             }
         }
     }

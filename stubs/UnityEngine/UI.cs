@@ -24,8 +24,6 @@ namespace UnityEngine.Events
         private List<UnityAction> _listeners = new List<UnityAction>();
 
         public void AddListener(UnityAction call) => _listeners.Add(call);
-        public void RemoveListener(UnityAction call) => _listeners.Remove(call);
-        public void RemoveAllListeners() => _listeners.Clear();
 
         public void Invoke()
         {
@@ -49,7 +47,6 @@ namespace UnityEngine.Events
         private List<UnityAction<T0>> _listeners = new List<UnityAction<T0>>();
 
         public void AddListener(UnityAction<T0> call) => _listeners.Add(call);
-        public void RemoveListener(UnityAction<T0> call) => _listeners.Remove(call);
 
         public void Invoke(T0 arg0)
         {
@@ -207,11 +204,9 @@ namespace UnityEngine.EventSystems
         PointerEnter = 0,
         PointerExit = 1,
         PointerClick = 4,
-        Select = 9,
-        Deselect = 10,
     }
 
-    public class EventTrigger : MonoBehaviour, IPointerEnterHandler, IPointerExitHandler, IPointerClickHandler, ISelectHandler, IDeselectHandler
+    public class EventTrigger : MonoBehaviour, IPointerEnterHandler, IPointerExitHandler, IPointerClickHandler
     {
         [Serializable]
         public class TriggerEvent : UnityEvent<BaseEventData>
@@ -238,8 +233,6 @@ namespace UnityEngine.EventSystems
         public void OnPointerEnter(PointerEventData eventData) => Fire(EventTriggerType.PointerEnter, eventData);
         public void OnPointerExit(PointerEventData eventData) => Fire(EventTriggerType.PointerExit, eventData);
         public void OnPointerClick(PointerEventData eventData) => Fire(EventTriggerType.PointerClick, eventData);
-        public void OnSelect(BaseEventData eventData) => Fire(EventTriggerType.Select, eventData);
-        public void OnDeselect(BaseEventData eventData) => Fire(EventTriggerType.Deselect, eventData);
     }
 }
 

@@ -10,6 +10,7 @@ using HostSession;
 using RoR2;
 using RoR2.Networking;
 using Torrenix.CeniReload;
+using Torrenix.CeniReload.Core;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.Networking;
@@ -32,6 +33,7 @@ namespace CeniReload.Tests
         {
             FrameLoop.DestroyAll();
             Chat.Clear();
+            SnapshotRestore.ClearPending();
             LocalUserManager.ClearUsers();
             Chainloader.PluginInfos.Clear();
             Language.currentLanguageName = "en";
