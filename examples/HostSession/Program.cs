@@ -70,6 +70,8 @@ namespace HostSession
             FrameLoop.Run(2);
             Click(GameObject.Find("CENIRELOAD_MainMenuLoadButton"));
             FrameLoop.Run(2);
+            Click(GameObject.Find("CENIRELOAD_SlotCard_2"));
+            FrameLoop.Step();
             Click(GameObject.Find("LoadCheckpointButton"));
             FrameLoop.Run(10);
             PrintRun("Restored run");
