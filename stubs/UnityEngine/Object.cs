@@ -572,7 +572,7 @@ namespace UnityEngine
             {
                 CopyFields(source, copy, map);
             }
-            bool wasActive = false;
+            // Parented while inactive, then activated once, so Awake and OnEnable run on the finished copy.
             root.activeFlag = false;
             if (parent != null)
             {
@@ -583,7 +583,7 @@ namespace UnityEngine
             {
                 if (copy is MonoBehaviour mb) Behaviours.Add(mb);
             }
-            HierarchyActivityChanged(root, wasActive);
+            HierarchyActivityChanged(root, false);
             return root;
         }
 
@@ -655,12 +655,8 @@ namespace UnityEngine
             }
             if (type.IsValueType || type.IsSerializable)
             {
-                object copy = type.IsValueType ? value : RuntimeHelpers.GetUninitializedObject(type);
-                if (type.IsValueType)
-                {
-                    // A boxed copy of the struct; its fields are rewritten in place.
-                    copy = RuntimeHelpers.GetObjectValue(value);
-                }
+                // A boxed copy of a struct, or a fresh object of a serializable class, with its fields copied in.
+                object copy = type.IsValueType ? RuntimeHelpers.GetObjectValue(value) : RuntimeHelpers.GetUninitializedObject(type);
                 CopyFields(value, copy, map);
                 return copy;
             }

@@ -139,12 +139,7 @@ namespace CeniReload.Tests
         public void MainMenu_DropsAPendingLoad_TheNextRunStartsFresh()
         {
             using HostWorld world = new HostWorld();
-            world.LoadPlugin();
-            PlaySoloRunWithLoot(world);
-            CheckpointSnapshot snapshot = VaultRepository.LoadSlot("PlayerOneProfile", "ScoutBody", 1);
-            HostClassicLobby();
-            FrameLoop.Run(2);
-            Assert.True(SnapshotRestore.BeginLoadFromLobby(snapshot));
+            BeginLoadInANewLobby(world);
 
             // Back to the title before the launched run starts.
             NetworkManagerSystem.ShowMainMenu();
@@ -159,12 +154,7 @@ namespace CeniReload.Tests
         public void GameOver_DropsAPendingLoad_TheNextRunStartsFresh()
         {
             using HostWorld world = new HostWorld();
-            world.LoadPlugin();
-            PlaySoloRunWithLoot(world);
-            CheckpointSnapshot snapshot = VaultRepository.LoadSlot("PlayerOneProfile", "ScoutBody", 1);
-            HostClassicLobby();
-            FrameLoop.Run(2);
-            Assert.True(SnapshotRestore.BeginLoadFromLobby(snapshot));
+            BeginLoadInANewLobby(world);
 
             // The launched run is lost before it starts; the title it returns to never starts.
             Run.instance.BeginGameOver();
@@ -236,6 +226,17 @@ namespace CeniReload.Tests
             Assert.NotNull(minion.GetBody());
             Assert.Equal(new[] { ("LuckyCoin", 2) }, Items(minion));
             Assert.Contains(Chat.readOnlyLog, l => l.Contains($"Checkpoint restored from Slot 1 (Dry Dunes — Stage {saved.StageClearCount + 1})."));
+        }
+
+        /// <summary>After a saved run, a new lobby begins loading its checkpoint; the launched run has not started yet.</summary>
+        private static void BeginLoadInANewLobby(HostWorld world)
+        {
+            world.LoadPlugin();
+            PlaySoloRunWithLoot(world);
+            CheckpointSnapshot snapshot = VaultRepository.LoadSlot("PlayerOneProfile", "ScoutBody", 1);
+            HostClassicLobby();
+            FrameLoop.Run(2);
+            Assert.True(SnapshotRestore.BeginLoadFromLobby(snapshot));
         }
 
         /// <summary>A new lobby launched with Ready gets a run of its own, not the dropped snapshot.</summary>
