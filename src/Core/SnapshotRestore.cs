@@ -44,14 +44,20 @@ namespace Torrenix.CeniReload.Core
         public static bool StageSceneApplied { get; private set; }
 
         /// <summary>
-        /// Only the lobby's host can load, and only a snapshot whose survivors are all installed.
-        /// Otherwise nothing changes and false is returned, so the window stays open.
+        /// Only the lobby's host can load, and only a snapshot of the lobby's game mode whose
+        /// survivors are all installed. Otherwise nothing changes and false is returned, so the window stays open.
         /// </summary>
         public static bool BeginLoadFromLobby(CheckpointSnapshot snapshot)
         {
             PreGameController lobby = PreGameController.instance;
             if (snapshot == null || !NetworkServer.active || lobby == null || snapshot.HasMissingSurvivors())
             {
+                return false;
+            }
+            string lobbyGameMode = GameModeCatalog.GetGameModeName(lobby.gameModeIndex);
+            if (lobbyGameMode != snapshot.gameModeName)
+            {
+                CeniReloadPlugin.Log?.LogWarning($"Cannot load checkpoint: it is a '{snapshot.gameModeName}' run and the lobby is '{lobbyGameMode}'.");
                 return false;
             }
 
@@ -196,13 +202,6 @@ namespace Torrenix.CeniReload.Core
                 }
             }
 
-            // Artifact of Evolution: the inventory exists only while the artifact is on.
-            if (EvolutionInventoryField?.GetValue(null) is Inventory evoInv && evoInv)
-            {
-                GiveItems(evoInv, s.evolutionMonsterItems);
-                EvolutionIteratorField?.SetValue(null, s.evolutionItemIterator);
-            }
-
             CeniReloadPlugin.Log?.LogInfo($"Restoring run: seed {s.seed}, {s.stageClearCount} stages cleared, {s.FormatRunTime()}.");
         }
 
@@ -320,7 +319,7 @@ namespace Torrenix.CeniReload.Core
 
         /// <summary>
         /// Once the players' bodies stand in the stage, minions and devotion items return to their
-        /// owners, the chat is told, and the restore ends so the next stage auto-saves as usual.
+        /// owners, the monsters get back their Evolution items, the chat is told, and the restore ends so the next stage auto-saves as usual.
         /// </summary>
         public static IEnumerator FinishRestoreOnStageStart(Stage stage)
         {
@@ -349,6 +348,7 @@ namespace Torrenix.CeniReload.Core
                 RestoreMinions(pair.Key, pair.Value.minions);
                 RestoreDevotionItems(pair.Key, pair.Value.devotionItems);
             }
+            RestoreEvolution(s);
 
             if (CeniReloadPlugin.ShowChatNotifications != null && CeniReloadPlugin.ShowChatNotifications.Value && Run.instance != null)
             {
@@ -402,6 +402,24 @@ namespace Torrenix.CeniReload.Core
                 {
                     RestoreInventory(minion.inventory, m.items, m.tempItems, m.equipments);
                 }
+            }
+        }
+
+        /// <summary>
+        /// Artifact of Evolution: the restored stage has already given the monsters its item, which
+        /// the checkpoint holds too, so their items and iterator are set back to the saved ones.
+        /// The inventory exists only while the artifact is on.
+        /// </summary>
+        private static void RestoreEvolution(CheckpointSnapshot s)
+        {
+            if (EvolutionInventoryField?.GetValue(null) is Inventory evoInv && evoInv)
+            {
+                foreach (ItemIndex index in evoInv.itemAcquisitionOrder.ToArray())
+                {
+                    evoInv.RemoveItem(index, evoInv.GetItemCountPermanent(index));
+                }
+                GiveItems(evoInv, s.evolutionMonsterItems);
+                EvolutionIteratorField?.SetValue(null, s.evolutionItemIterator);
             }
         }
 

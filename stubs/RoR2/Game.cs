@@ -280,6 +280,14 @@ namespace RoR2
             _itemStacks[(int)index] += count;
         }
 
+        public void RemoveItem(ItemIndex index, int count = 1)
+        {
+            int held = GetItemCountPermanent(index);
+            if (held <= 0 || count <= 0) return;
+            _itemStacks[(int)index] = Math.Max(0, held - count);
+            if (_itemStacks[(int)index] == 0) itemAcquisitionOrder.Remove(index);
+        }
+
         public int GetItemCountPermanent(ItemIndex index) => index >= 0 && (int)index < _itemStacks.Length ? _itemStacks[(int)index] : 0;
 
         public void GiveTempItem(ItemIndex index, float rawValue)

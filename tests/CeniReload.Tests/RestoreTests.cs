@@ -1,9 +1,12 @@
 // Jobs 9-11: LOAD CHECKPOINT in the lobby or main menu window puts a saved run back into a new run
-// through the Run/Stage hooks; the main menu and a game over drop a pending load.
+// through the Run/Stage hooks, only in the checkpoint's game mode; the main menu and a game over
+// drop a pending load.
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using HostSession;
 using RoR2;
+using RoR2.Artifacts;
 using RoR2.Networking;
 using Torrenix.CeniReload.Core;
 using Torrenix.CeniReload.Model;
@@ -67,6 +70,61 @@ namespace CeniReload.Tests
             world.ClearStage();
             CheckpointSnapshot next = VaultRepository.LoadSlot("PlayerOneProfile", "ScoutBody", 2);
             Assert.Equal((saved.StageClearCount + 1, saved.Seed), (next.stageClearCount, next.seed));
+        }
+
+        [Fact]
+        public void SimulacrumRunWithEvolution_IsRefusedInAClassicLobby_ComesBackAsSavedFromTheMainMenu()
+        {
+            using HostWorld world = new HostWorld();
+            world.LoadPlugin();
+            NetworkManagerSystem.HostLobby(GameModeCatalog.FindGameModeIndex("InfiniteTowerRun"));
+            PreGameController.instance.ruleBook.SetArtifactEnabled(MonsterTeamGainsItemsArtifactManager.ArtifactName, true);
+            FrameLoop.Run(2);
+            HostWorld.Click("ReadyButton");
+            FrameLoop.Run(2);
+            InfiniteTowerRun tower = (InfiniteTowerRun)Run.instance;
+            tower.AdvanceWave();
+            tower.AdvanceWave();
+            CharacterMaster player = world.Player();
+            player.loadout.SetSkillVariant(BodyCatalog.FindBodyIndex("ScoutBody"), 1, 2);
+            DevotionInventoryController.GetOrCreate(player).GiveItem(ItemCatalog.FindItemIndex("Whetstone"), 3);
+            player.voidCoins = 7;
+            // Evolution gives the monsters an item at each of the two stage starts; slot 2 holds both.
+            world.ClearStage();
+            world.ClearStage();
+            CheckpointSnapshot saved = VaultRepository.LoadSlot("PlayerOneProfile", "ScoutBody", 2);
+            Assert.Equal((2, 2, 2, 7u), (saved.simulacrumWaveIndex, saved.simulacrumEnemyItems.Count, saved.evolutionItemIterator, saved.players[0].voidCoins));
+            Assert.Equal(new[] { ("SpeedBoots", 1), ("Medkit", 1) }, Entries(saved.evolutionMonsterItems));
+            Assert.Equal(new[] { ("Whetstone", 3) }, Entries(saved.players[0].devotionItems));
+
+            // A Classic lobby's vault does not load it: nothing launches and the window stays open.
+            HostClassicLobby();
+            FrameLoop.Run(2);
+            HostWorld.Click("CENIRELOAD_OpenVaultButton");
+            FrameLoop.Step();
+            HostWorld.Click("LoadCheckpointButton");
+            FrameLoop.RunFor(1f);
+            Assert.Null(Run.instance);
+            Assert.False(SnapshotRestore.IsRestoringRun);
+            Assert.NotNull(GameObject.Find("CENIRELOAD_VaultModalBackdrop"));
+            Assert.Contains(world.Log, l => l.StartsWith("Warning: ") && l.Contains("'InfiniteTowerRun' run and the lobby is 'ClassicRun'"));
+
+            NetworkManagerSystem.ShowMainMenu();
+            FrameLoop.Run(2);
+            HostWorld.Click("CENIRELOAD_MainMenuLoadButton");
+            FrameLoop.Step();
+            HostWorld.Click("LoadCheckpointButton");
+            FrameLoop.RunFor(1f);
+
+            Assert.IsType<InfiniteTowerRun>(Run.instance);
+            Assert.Contains(Chat.readOnlyLog, l => l.Contains("Checkpoint restored from Slot 2"));
+            CheckpointSnapshot restored = SnapshotCapture.CaptureCurrentRun();
+            Assert.Equal(Entries(saved.evolutionMonsterItems), Entries(restored.evolutionMonsterItems));
+            Assert.Equal(Entries(saved.simulacrumEnemyItems), Entries(restored.simulacrumEnemyItems));
+            Assert.Equal(Entries(saved.players[0].devotionItems), Entries(restored.players[0].devotionItems));
+            Assert.Equal(
+                (saved.evolutionItemIterator, saved.simulacrumWaveIndex, saved.simulacrumEnemyItemPatternIndex, saved.players[0].loadoutBase64, saved.players[0].voidCoins),
+                (restored.evolutionItemIterator, restored.simulacrumWaveIndex, restored.simulacrumEnemyItemPatternIndex, restored.players[0].loadoutBase64, restored.players[0].voidCoins));
         }
 
         [Fact]
@@ -283,6 +341,8 @@ namespace CeniReload.Tests
         {
             master.inventory.GiveItem(ItemCatalog.FindItemIndex(itemName), count);
         }
+
+        private static (string, int)[] Entries(List<ItemEntry> items) => items.Select(i => (i.itemName, i.count)).ToArray();
 
         private static (string, int)[] Items(CharacterMaster master)
         {
