@@ -204,8 +204,7 @@ namespace BepInEx.Logging
     {
         Error,
         Warning,
-        Info,
-        Debug
+        Info
     }
 
     public interface ILogListener
@@ -215,16 +214,14 @@ namespace BepInEx.Logging
 
     public class LogEventArgs : EventArgs
     {
-        public LogEventArgs(object data, LogLevel level, ManualLogSource source)
+        public LogEventArgs(object data, LogLevel level)
         {
             Data = data;
             Level = level;
-            Source = source;
         }
 
         public object Data { get; }
         public LogLevel Level { get; }
-        public ManualLogSource Source { get; }
     }
 
     public static class Logger
@@ -245,12 +242,11 @@ namespace BepInEx.Logging
         public void LogInfo(object data) => Log(LogLevel.Info, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
 
         private void Log(LogLevel level, object data)
         {
             Console.Out.WriteLine($"[{level,-7}:{SourceName}] {data}");
-            LogEventArgs eventArgs = new LogEventArgs(data, level, this);
+            LogEventArgs eventArgs = new LogEventArgs(data, level);
             foreach (ILogListener listener in Logger.Listeners.ToArray())
             {
                 listener.LogEvent(this, eventArgs);

@@ -6,8 +6,6 @@ namespace Rewired
 {
     public enum ControllerType
     {
-        Keyboard,
-        Mouse,
         Joystick
     }
 
@@ -43,13 +41,13 @@ namespace Rewired
 
             public void AddJoystick(Joystick joystick) => _joysticks.Add(joystick);
 
-            /// <summary>A disconnected joystick leaves every player too.</summary>
+            /// <summary>A disconnected joystick leaves every player too, and is no one's last active controller.</summary>
             public void RemoveJoystick(Joystick joystick)
             {
                 _joysticks.Remove(joystick);
                 foreach (Player player in players.All)
                 {
-                    player.controllers.Joysticks.Remove(joystick);
+                    player.controllers.Remove(joystick);
                 }
             }
         }
@@ -110,6 +108,12 @@ namespace Rewired
             {
                 Joystick active = Joysticks.FirstOrDefault(j => j.Buttons.Any(b => b.justPressed));
                 if (active != null) _lastActive = active;
+            }
+
+            internal void Remove(Joystick joystick)
+            {
+                Joysticks.Remove(joystick);
+                if (_lastActive == joystick) _lastActive = null;
             }
         }
     }

@@ -18,7 +18,6 @@ namespace RoR2
 
     public class ItemDef : ScriptableObject
     {
-        public ItemIndex itemIndex = ItemIndex.None;
         public string nameToken;
     }
 
@@ -31,7 +30,6 @@ namespace RoR2
         public static void SetItemDefs(ItemDef[] defs)
         {
             _defs = defs;
-            for (int i = 0; i < defs.Length; i++) defs[i].itemIndex = (ItemIndex)i;
         }
 
         public static ItemDef GetItemDef(ItemIndex index) => index >= 0 && (int)index < _defs.Length ? _defs[(int)index] : null;
@@ -53,7 +51,6 @@ namespace RoR2
 
     public class EquipmentDef : ScriptableObject
     {
-        public EquipmentIndex equipmentIndex = EquipmentIndex.None;
     }
 
     public static class EquipmentCatalog
@@ -63,7 +60,6 @@ namespace RoR2
         public static void SetEquipmentDefs(EquipmentDef[] defs)
         {
             _defs = defs;
-            for (int i = 0; i < defs.Length; i++) defs[i].equipmentIndex = (EquipmentIndex)i;
         }
 
         public static EquipmentDef GetEquipmentDef(EquipmentIndex index) => index >= 0 && (int)index < _defs.Length ? _defs[(int)index] : null;
@@ -219,7 +215,6 @@ namespace RoR2
         Invalid = -1,
         Menu = 0,
         Stage = 1,
-        Cutscene = 2,
         Intermission = 3,
     }
 

@@ -342,7 +342,6 @@ namespace RoR2
     {
         public string baseNameToken;
         public Texture portraitIcon;
-        public CharacterMaster master;
     }
 
     public class MinionOwnership : MonoBehaviour
@@ -383,7 +382,6 @@ namespace RoR2
             if (bodyPrefab == null || _deadAndOutOfLives) return null;
             if (_body != null) Destroy(_body.gameObject);
             _body = Instantiate(bodyPrefab).GetComponent<CharacterBody>();
-            _body.master = this;
             return _body;
         }
 
@@ -425,9 +423,7 @@ namespace RoR2
     public enum TeamIndex
     {
         None = -1,
-        Neutral = 0,
         Player = 1,
-        Monster = 2,
     }
 
     public class TeamManager : MonoBehaviour
@@ -466,7 +462,6 @@ namespace RoR2
             }
 
             public static FixedTimeStamp now => new FixedTimeStamp(instance != null ? instance.fixedTime : 0f);
-            public static readonly FixedTimeStamp positiveInfinity = new FixedTimeStamp(float.PositiveInfinity);
             public static readonly FixedTimeStamp negativeInfinity = new FixedTimeStamp(float.NegativeInfinity);
 
             public bool isInfinity => float.IsInfinity(t);

@@ -55,14 +55,11 @@ namespace UnityEngine
 
     public enum FilterMode
     {
-        Point,
         Bilinear,
-        Trilinear,
     }
 
     public enum TextureWrapMode
     {
-        Repeat,
         Clamp,
     }
 

@@ -112,7 +112,6 @@ namespace UnityEngine.EventSystems
         {
             Left = 0,
             Right = 1,
-            Middle = 2,
         }
 
         public PointerEventData(EventSystem eventSystem) : base(eventSystem)
@@ -170,15 +169,6 @@ namespace UnityEngine.EventSystems
             for (Transform t = target.transform; t != null; t = t.parent)
             {
                 Execute<IPointerEnterHandler>(t.gameObject, h => h.OnPointerEnter(data));
-            }
-        }
-
-        public static void SendPointerExit(GameObject target)
-        {
-            PointerEventData data = new PointerEventData(current);
-            for (Transform t = target.transform; t != null; t = t.parent)
-            {
-                Execute<IPointerExitHandler>(t.gameObject, h => h.OnPointerExit(data));
             }
         }
 
@@ -291,8 +281,6 @@ namespace UnityEngine.UI
         public enum Mode
         {
             None = 0,
-            Horizontal = 1,
-            Vertical = 2,
             Automatic = 3,
             Explicit = 4,
         }
@@ -366,7 +354,6 @@ namespace UnityEngine.UI
             PreferredSize,
         }
 
-        public FitMode horizontalFit;
         public FitMode verticalFit;
     }
 
