@@ -38,8 +38,6 @@ namespace CeniReload.Tests
 
             Assert.Empty(world.VaultFiles());
             Assert.DoesNotContain(Chat.readOnlyLog, l => l.Contains("CENI RELOAD"));
-            // The edit survives the plug-in saving its settings back.
-            Assert.Contains("AutoSaveOnStageStart = false", File.ReadAllLines(world.ConfigFilePath));
         }
 
         [Fact]

@@ -153,11 +153,11 @@ namespace CeniReload.Tests
         }
 
         [Fact]
-        public void Lock_RightClickOrGamepadLeftFace_WritesLockShowsPadlock_BlocksDelete_AutoSaveSkipsIt()
+        public void Lock_RightClickOrGamepadLeftFace_WritesLockShowsPadlock_BlocksDelete_RightClickAgainUnlocks()
         {
             using HostWorld world = new HostWorld();
             world.LoadPlugin();
-            SoloRun(world, null, null, null, null, null);
+            SoloRun(world, null, null, null);
             string slot1 = SlotFile(world, "ScoutBody", 1);
             string slot2 = SlotFile(world, "ScoutBody", 2);
 
@@ -191,16 +191,62 @@ namespace CeniReload.Tests
             Assert.True(Child(cards[1], "LockBadge").activeSelf);
             Assert.False(IsLockedInFile(SlotFile(world, "ScoutBody", 3)));
 
-            Input.PressKey(KeyCode.Escape);
-            FrameLoop.Step();
-            string saved1 = File.ReadAllText(slot1);
-            string saved2 = File.ReadAllText(slot2);
-            Chat.Clear();
-            world.StartSoloRun();
-            world.ClearStage();
-            Assert.Contains(Chat.readOnlyLog, l => l.Contains("Checkpoint saved to Slot 3"));
-            Assert.Equal(saved1, File.ReadAllText(slot1));
-            Assert.Equal(saved2, File.ReadAllText(slot2));
+            FrameLoop.RunFor(0.2f);
+            Press(cards[0], PointerEventData.InputButton.Right);
+            Assert.Equal("SLOT 1 — Scout", Text("InspectorTitle"));
+            Assert.False(IsLockedInFile(slot1));
+            Assert.False(Child(cards[0], "LockBadge").activeSelf);
+            Assert.Equal("DELETE SLOT", Text(delete));
+            Assert.True(delete.GetComponent<MPButton>().interactable);
+        }
+
+        [Fact]
+        public void Gamepad_TemplateTopFaceOpens_LeftFaceLocks_Action31Unlocks_Action15Closes()
+        {
+            using HostWorld world = new HostWorld();
+            world.LoadPlugin();
+            SoloRun(world, "dunes");
+            string slot1 = SlotFile(world, "ScoutBody", 1);
+            NetworkManagerSystem.HostLobby(ClassicMode);
+            FrameLoop.Run(3);
+
+            // The face buttons sit on other ids than 9 / 8, so only the template's names find them.
+            Rewired.Joystick pad = ConnectPad("Arcade Pad", "arcade");
+            Rewired.GamepadTemplate template = new Rewired.GamepadTemplate(pad);
+            template.AddButton("Top Face", 4);
+            template.AddButton("Left Face", 5);
+            pad.AddTemplate(template);
+            Rewired.Player player = MPEventSystemManager.primaryEventSystem.player;
+            player.MapAction(31, 6);
+            player.MapAction(15, 7);
+            try
+            {
+                pad.PressButton(4);
+                FrameLoop.Step();
+                GameObject card = Cards(HostWorld.Find(Backdrop))[0];
+                Assert.Equal("SLOT 1 — Scout", Text("InspectorTitle"));
+
+                pad.PressButton(5);
+                FrameLoop.Step();
+                Assert.True(IsLockedInFile(slot1));
+                Assert.True(Child(card, "LockBadge").activeSelf);
+
+                // Action 31 counts only while the player's input source is the gamepad.
+                MPEventSystemManager.primaryEventSystem.currentInputSource = MPEventSystem.InputSource.Gamepad;
+                FrameLoop.RunFor(0.2f);
+                pad.PressButton(6);
+                FrameLoop.Step();
+                Assert.False(IsLockedInFile(slot1));
+                Assert.False(Child(card, "LockBadge").activeSelf);
+
+                pad.PressButton(7);
+                FrameLoop.Step();
+                Assert.Null(GameObject.Find(Backdrop));
+            }
+            finally
+            {
+                Rewired.ReInput.controllers.RemoveJoystick(pad);
+            }
         }
 
         [Fact]
