@@ -99,11 +99,7 @@ namespace CeniReload.Tests
 
             // A Classic lobby's vault does not load it: nothing launches and the window stays open.
             HostClassicLobby();
-            FrameLoop.Run(2);
-            HostWorld.Click("CENIRELOAD_OpenVaultButton");
-            FrameLoop.Step();
-            HostWorld.Click("LoadCheckpointButton");
-            FrameLoop.RunFor(1f);
+            OpenLobbyWindowAndLoad();
             Assert.Null(Run.instance);
             Assert.False(SnapshotRestore.IsRestoringRun);
             Assert.NotNull(GameObject.Find("CENIRELOAD_VaultModalBackdrop"));
