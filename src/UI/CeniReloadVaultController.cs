@@ -742,7 +742,8 @@ namespace Torrenix.CeniReload.UI
         /// <summary>
         /// This mirrors IsJoystickLeftFaceButtonJustPressed for the vault shortcut. It checks
         /// template names Action Top Row 2 or Top Face, then element id 9 (7 on Switch-named
-        /// controllers), then names such as Y or Triangle.
+        /// controllers), then names such as Y (not on Switch-named controllers, where Y is the
+        /// left face button) or Triangle.
         /// </summary>
         private static bool IsJoystickTopFaceButtonJustPressed(Rewired.Joystick joy)
         {
@@ -794,7 +795,7 @@ namespace Torrenix.CeniReload.UI
 
                 bool match = (!isSwitch && elId == 9)
                           || (isSwitch && elId == 7)
-                          || elName.Equals("Y", StringComparison.OrdinalIgnoreCase)
+                          || (!isSwitch && elName.Equals("Y", StringComparison.OrdinalIgnoreCase))
                           || elName.Equals("Triangle", StringComparison.OrdinalIgnoreCase)
                           || elName.Equals("Action Top Row 2", StringComparison.OrdinalIgnoreCase)
                           || elName.Equals("Button Y", StringComparison.OrdinalIgnoreCase)

@@ -73,6 +73,21 @@ namespace CeniReload.Tests
             FrameLoop.Step();
             Assert.Null(GameObject.Find(Backdrop));
 
+            // On a Switch-named pad, Y is the left face button: it does not open the vault.
+            Rewired.Joystick switchPad = new Rewired.Joystick("Pro Controller", "Nintendo Switch",
+                Enumerable.Range(0, 14).Select(i => i == 6 ? "Y" : "Button " + i).ToArray());
+            Rewired.ReInput.controllers.AddJoystick(switchPad);
+            try
+            {
+                switchPad.PressButton(6);
+                FrameLoop.Step();
+                Assert.Null(GameObject.Find(Backdrop));
+            }
+            finally
+            {
+                Rewired.ReInput.controllers.RemoveJoystick(switchPad);
+            }
+
             Rewired.Joystick pad = ConnectPad("DualSense Wireless Controller", "Sony DualSense");
             try
             {
