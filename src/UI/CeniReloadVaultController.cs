@@ -1267,20 +1267,17 @@ namespace Torrenix.CeniReload.UI
             if (backRect != null && backRect.gameObject.activeInHierarchy)
             {
                 // Unity returns world corners as bottom-left, top-left, top-right, bottom-right.
-                // So corners[1] is the top-left corner, and the width and height below still
-                // measure the back button's real size.
                 Vector3[] corners = new Vector3[4];
                 backRect.GetWorldCorners(corners);
                 Vector3 blLocal = canvasRect.InverseTransformPoint(corners[0]);
-                Vector3 brLocal = canvasRect.InverseTransformPoint(corners[1]);
+                Vector3 tlLocal = canvasRect.InverseTransformPoint(corners[1]);
                 Vector3 trLocal = canvasRect.InverseTransformPoint(corners[2]);
 
-                float width = Mathf.Abs(trLocal.x - brLocal.x);
-                float height = Mathf.Abs(brLocal.y - blLocal.y);
-                var centerX = (brLocal.x + trLocal.x) * 0.5f;
-                // centerY is the back button's top edge, not its bottom. The trigger's
-                // bottom-centre is therefore placed 4 units above the back button.
-                var centerY = brLocal.y;
+                float width = Mathf.Abs(trLocal.x - tlLocal.x);
+                float height = Mathf.Abs(tlLocal.y - blLocal.y);
+                var centerX = (tlLocal.x + trLocal.x) * 0.5f;
+                // The trigger's bottom-centre is placed 4 units above the back button's top edge.
+                var topY = tlLocal.y;
 
                 // The back button is used as a dock only if it is at least 110x26 and sits low and
                 // to the right, measured in canvas-local units from the canvas pivot. On a
@@ -1289,12 +1286,12 @@ namespace Torrenix.CeniReload.UI
                 bool backInBottomRight = width >= 110f
                     && height >= 26f
                     && centerX >= canvasRect.rect.width * 0.25f
-                    && centerY <= -canvasRect.rect.height * 0.25f;
+                    && topY <= -canvasRect.rect.height * 0.25f;
 
                 if (backInBottomRight)
                 {
                     Vector2 btnSize = new Vector2(width, height);
-                    Vector3 localPos = new Vector3(centerX, centerY + 4f, 0f);
+                    Vector3 localPos = new Vector3(centerX, topY + 4f, 0f);
 
                     // The candidate rect has the back button's size, its bottom at localPos.y and
                     // its middle at centerX, matching the bottom-centre pivot ApplyCachedDock
@@ -1427,7 +1424,7 @@ namespace Torrenix.CeniReload.UI
             string localizedBack = StripRichTextTags(Language.GetString("BACK") ?? "Back");
             Button[] buttons = root.GetComponentsInChildren<Button>(true);
             RectTransform backBtnRect = null;
-            RectTransform firstMatchingTransformBtn = null;
+            RectTransform firstBackCandidateRect = null;
             RectTransform bestDockButtonRect = null;
 
             for (int i = 0; i < buttons.Length; i++)
@@ -1445,9 +1442,9 @@ namespace Torrenix.CeniReload.UI
                         backBtnRect = rt;
                         break;
                     }
-                    if (firstMatchingTransformBtn == null)
+                    if (firstBackCandidateRect == null)
                     {
-                        firstMatchingTransformBtn = rt;
+                        firstBackCandidateRect = rt;
                     }
                 }
                 else if (bestDockButtonRect == null
@@ -1461,7 +1458,7 @@ namespace Torrenix.CeniReload.UI
             }
 
             if (backBtnRect != null) return backBtnRect;
-            if (firstMatchingTransformBtn != null) return firstMatchingTransformBtn;
+            if (firstBackCandidateRect != null) return firstBackCandidateRect;
             return bestDockButtonRect;
         }
 

@@ -239,11 +239,11 @@ internal static class UiFactory
                 float fromCenterY = y - C;
                 // Corners lie about 44.5 px from the centre, while C*1.15 is about 36.2. The outer
                 // area therefore clamps to 1 and gets full jetBlack.
-                float fromCorner = Mathf.Clamp01(Mathf.Sqrt(fromCenterX * fromCenterX + fromCenterY * fromCenterY) / (C * 1.15f));
-                Color plate = Color.Lerp(plateDark, jetBlack, fromCorner);
-                float cornerGlow = Mathf.Clamp01(1f - fromCorner * 1.15f);
+                float fromCenter = Mathf.Clamp01(Mathf.Sqrt(fromCenterX * fromCenterX + fromCenterY * fromCenterY) / (C * 1.15f));
+                Color plate = Color.Lerp(plateDark, jetBlack, fromCenter);
+                float centerGlow = Mathf.Clamp01(1f - fromCenter * 1.15f);
                 // 中心偏暖的底光，越靠外越暗。
-                plate = Color.Lerp(plate, new Color(0.36f, 0.26f, 0.07f, 1f), cornerGlow * 0.42f);
+                plate = Color.Lerp(plate, new Color(0.36f, 0.26f, 0.07f, 1f), centerGlow * 0.42f);
 
                 // 金色边框：外侧硬边 + 内侧泛光。
                 if (edgeDistance <= 1)

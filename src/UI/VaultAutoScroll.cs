@@ -58,26 +58,26 @@ internal class VaultAutoScroll : MonoBehaviour, ISelectHandler
         target.GetWorldCorners(_cardCorners);
 
         // 卡牌边界换算到视口局部空间，只有超出视口边缘才滚。
-        float visualTop = viewport.InverseTransformPoint(_cardCorners[0]).y;
-        float visualBottom = viewport.InverseTransformPoint(_cardCorners[1]).y;
-        float visibleTop = viewport.rect.yMin;
-        float visibleBottom = viewport.rect.yMax;
+        float cardBottom = viewport.InverseTransformPoint(_cardCorners[0]).y;
+        float cardTop = viewport.InverseTransformPoint(_cardCorners[1]).y;
+        float viewportBottom = viewport.rect.yMin;
+        float viewportTop = viewport.rect.yMax;
 
         float currentPos = scrollRect.verticalNormalizedPosition;
 
         // When the card's upper edge passes the viewport top, the position moves toward 1, the
         // top. E.g. 40 px over with 400 px scrollable adds 0.1.
-        if (visualBottom > visibleBottom - viewportPadding)
+        if (cardTop > viewportTop - viewportPadding)
         {
-            float delta = visualBottom + viewportPadding - visibleBottom;
+            float delta = cardTop + viewportPadding - viewportTop;
             _targetNormalizedPos = Mathf.Clamp01(currentPos + (delta / scrollableHeight));
             _isScrolling = true;
         }
-        else if (visualTop < visibleTop + viewportPadding)
+        else if (cardBottom < viewportBottom + viewportPadding)
         {
             // When the lower edge falls below the viewport bottom, the position moves toward 0 by
             // the same ratio, clamped to 0..1.
-            float delta = (visibleTop + viewportPadding) - visualTop;
+            float delta = (viewportBottom + viewportPadding) - cardBottom;
             _targetNormalizedPos = Mathf.Clamp01(currentPos - (delta / scrollableHeight));
             _isScrolling = true;
         }
