@@ -67,7 +67,7 @@ namespace Torrenix.CeniReload.Core
                 seed = run.seed,
                 shopPortalCount = run.shopPortalCount,
                 ruleBookBase64 = SerializeRuleBook(run.ruleBook),
-                teamExperience = TeamManager.instance != null ? (ulong)TeamManager.instance.GetTeamExperience(TeamIndex.Player) : 0UL,
+                teamExperience = TeamManager.instance != null ? TeamManager.instance.GetTeamExperience(TeamIndex.Player) : 0UL,
             };
 
             // Null or empty flag strings are skipped.

@@ -158,8 +158,7 @@ namespace Torrenix.CeniReload.Localization
 
             // Each subfolder is handled on its own, so one bad file is logged and skipped without
             // stopping the rest.
-            string[] dirs = Directory.GetDirectories(langRoot);
-            foreach (string dir in dirs)
+            foreach (string dir in Directory.GetDirectories(langRoot))
             {
                 string langName = Path.GetFileName(dir);
                 string jsonPath = Path.Combine(dir, "ceni_reload.json");
@@ -185,8 +184,7 @@ namespace Torrenix.CeniReload.Localization
                     }
 
                     Dictionary<string, string> langMap = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-                    IEnumerable<string> keys = stringsNode.Keys;
-                    foreach (string key in keys)
+                    foreach (string key in stringsNode.Keys)
                     {
                         JSONNode valNode = stringsNode[key];
                         // Empty keys are skipped. A repeated key keeps its last value.

@@ -70,13 +70,13 @@ namespace Torrenix.CeniReload.Storage
         /// <summary>角色级子目录: {Root}/{ProfileKey}/{BodyName}/</summary>
         private static UPath GetCloudBucketDir(string profileKey, string bucketKey)
         {
-            return GetCloudVaultRoot() / (UPath)SanitizePathSegment(profileKey) / (UPath)SanitizePathSegment(bucketKey);
+            return GetCloudVaultRoot() / SanitizePathSegment(profileKey) / SanitizePathSegment(bucketKey);
         }
 
         /// <summary>单槽文件路径: {Root}/{ProfileKey}/{BodyName}/slot_N.cenireload.json</summary>
         private static UPath GetCloudSlotPath(string profileKey, string bucketKey, int slotIndex)
         {
-            return GetCloudBucketDir(profileKey, bucketKey) / (UPath)($"slot_{slotIndex}{FileExtension}");
+            return GetCloudBucketDir(profileKey, bucketKey) / $"slot_{slotIndex}{FileExtension}";
         }
 
         // ================================================================
@@ -480,7 +480,7 @@ namespace Torrenix.CeniReload.Storage
                 if (IsUsingCloudStorage())
                 {
                     var fs = RoR2.RoR2Application.cloudStorage;
-                    var profileDir = GetCloudVaultRoot() / (UPath)SanitizePathSegment(profileKey);
+                    var profileDir = GetCloudVaultRoot() / SanitizePathSegment(profileKey);
                     if (fs.DirectoryExists(profileDir))
                     {
                         foreach (var bucketPath in fs.EnumerateDirectories(profileDir))

@@ -272,11 +272,10 @@ namespace Torrenix.CeniReload.UI
             {
                 // The lobby trigger is visible only while IsLobbyHostAllowed holds. When it gets
                 // hidden, an open modal is closed as well.
-                bool triggerActive = hostAllowed;
-                if (_triggerButton.gameObject.activeSelf != triggerActive)
+                if (_triggerButton.gameObject.activeSelf != hostAllowed)
                 {
-                    _triggerButton.gameObject.SetActive(triggerActive);
-                    if (!triggerActive && _modalRoot != null && _modalRoot.activeSelf)
+                    _triggerButton.gameObject.SetActive(hostAllowed);
+                    if (!hostAllowed && _modalRoot != null && _modalRoot.activeSelf)
                     {
                         SetModalOpen(false);
                     }
@@ -2769,8 +2768,8 @@ namespace Torrenix.CeniReload.UI
 
             // Gold and void coins come from the first player only. With no players, both show 0.
             PlayerSnapshot primaryPlayer = s.players != null && s.players.Count > 0 ? s.players[0] : null;
-            uint gold = (uint)(primaryPlayer != null ? primaryPlayer.money : 0);
-            uint voidCoins = (uint)(primaryPlayer != null ? primaryPlayer.voidCoins : 0);
+            uint gold = primaryPlayer != null ? primaryPlayer.money : 0;
+            uint voidCoins = primaryPlayer != null ? primaryPlayer.voidCoins : 0;
 
             int tempCount = s.GetTotalTempItemCount();
             string tempStr = tempCount > 0 ? $" (+{tempCount} temp)" : string.Empty;
