@@ -129,7 +129,7 @@ namespace Torrenix.CeniReload.Core
             snapshot.isMultiplayerRun = multiplayer;
             // All multiplayer runs share one bucket, while solo runs are grouped by survivor body
             // name.
-            snapshot.vaultBucket = multiplayer ? "Multiplayer" : snapshot.survivorBodyName;
+            snapshot.vaultBucket = multiplayer ? VaultRepository.MultiplayerBucket : snapshot.survivorBodyName;
 
             if (Chainloader.PluginInfos != null)
             {

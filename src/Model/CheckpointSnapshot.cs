@@ -80,14 +80,14 @@ namespace Torrenix.CeniReload.Model
         // ================================================================
         // 模拟物 Simulacrum 状态
         // ================================================================
-        public System.Collections.Generic.List<ItemEntry> simulacrumEnemyItems = new System.Collections.Generic.List<ItemEntry>();
+        public List<ItemEntry> simulacrumEnemyItems = new List<ItemEntry>();
         public int simulacrumWaveIndex;
         public int simulacrumEnemyItemPatternIndex;
 
         // ================================================================
         // 进化神器 Evolution 状态
         // ================================================================
-        public System.Collections.Generic.List<ItemEntry> evolutionMonsterItems = new System.Collections.Generic.List<ItemEntry>();
+        public List<ItemEntry> evolutionMonsterItems = new List<ItemEntry>();
         public ulong teamExperience;
         public int evolutionItemIterator;
 

@@ -59,11 +59,11 @@ namespace Torrenix.CeniReload.Storage
         {
             string modDir = CeniReloadPlugin.CloudStorageSubDirectory != null
                 ? SanitizePathSegment(CeniReloadPlugin.CloudStorageSubDirectory.Value)
-                : "CENI_RELOAD";
+                : CeniReloadPlugin.PluginName;
             // SanitizePathSegment turns a blank setting into "unknown"; both map to the default
             // subdirectory.
             if (string.IsNullOrWhiteSpace(modDir) || modDir == "unknown")
-                modDir = "CENI_RELOAD";
+                modDir = CeniReloadPlugin.PluginName;
             return new UPath("/" + modDir + "/Vault");
         }
 

@@ -2036,18 +2036,18 @@ namespace Torrenix.CeniReload.UI
             {
                 // Bucket modes always show five cards numbered 1 to 5, empty slots included.
                 // GetSurvivorSlots must return at least five entries.
-                string bucket = _filterMode == VaultFilterMode.Multiplayer ? "Multiplayer" : GetSelectedSurvivorBodyName();
+                string bucket = _filterMode == VaultFilterMode.Multiplayer ? VaultRepository.MultiplayerBucket : GetSelectedSurvivorBodyName();
                 CheckpointSnapshot[] slots = VaultRepository.GetSurvivorSlots(profileKey, bucket);
                 
                 if (_selectedSnapshot == null)
                 {
-                    for (int i = 0; i < 5; i++)
+                    for (int i = 0; i < VaultRepository.MaxSlotsPerSurvivor; i++)
                     {
                         if (slots[i] != null) { _selectedSnapshot = slots[i]; break; }
                     }
                 }
 
-                for (int i = 0; i < 5; i++)
+                for (int i = 0; i < VaultRepository.MaxSlotsPerSurvivor; i++)
                 {
                     CheckpointSnapshot snap = slots[i];
                     MPButton cardBtn = CreateSlotCard(i + 1, snap);
@@ -2246,7 +2246,7 @@ namespace Torrenix.CeniReload.UI
             // nothing selected yields an empty bucket and no banner.
             string bucket = _selectedSnapshot != null
                 ? _selectedSnapshot.GetStorageBucket()
-                : _filterMode == VaultFilterMode.Multiplayer ? "Multiplayer"
+                : _filterMode == VaultFilterMode.Multiplayer ? VaultRepository.MultiplayerBucket
                 : _filterMode == VaultFilterMode.CurrentSurvivor ? GetSelectedSurvivorBodyName() : string.Empty;
 
             bool showWarning = !string.IsNullOrEmpty(bucket) && VaultRepository.AreAllSlotsLocked(profileKey, bucket);
@@ -2254,7 +2254,7 @@ namespace Torrenix.CeniReload.UI
 
             if (showWarning)
             {
-                string bucketLabel = string.Equals(bucket, "Multiplayer", StringComparison.OrdinalIgnoreCase)
+                string bucketLabel = string.Equals(bucket, VaultRepository.MultiplayerBucket, StringComparison.OrdinalIgnoreCase)
                     ? "Multiplayer"
                     : _selectedSnapshot != null
                         ? CeniReloadStrings.LocalizeGameToken(_selectedSnapshot.survivorDisplayToken, _selectedSnapshot.survivorBodyName)
