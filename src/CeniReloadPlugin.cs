@@ -71,7 +71,7 @@ namespace Torrenix.CeniReload
             _harmony = new Harmony(PluginGuid);
             _harmony.PatchAll(typeof(CeniReloadPlugin).Assembly);
 
-            Log.LogInfo($"{PluginName} v{PluginVersion} initialized (100% original standalone architecture).");
+            Log.LogInfo($"{PluginName} v{PluginVersion} initialized.");
         }
 
         private void OnApplicationQuit()

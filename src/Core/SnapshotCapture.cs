@@ -180,7 +180,7 @@ namespace Torrenix.CeniReload.Core
             {
                 CharacterMaster child = masters[i];
                 if (child == null || child == master || child.minionOwnership == null || child.minionOwnership.ownerMaster != master) continue;
-                if (child.IsDeadAndOutOfLivesServer()) continue; // sem aproveit oportunidade, no merece p/ ser importado..
+                if (child.IsDeadAndOutOfLivesServer()) continue; // A dead minion with no lives left is not captured.
                 // If the catalog has no index for the object, the instance name is used instead,
                 // with "(Clone)" removed. For example, "XMaster(Clone)" becomes "XMaster".
                 MasterCatalog.MasterIndex idx = MasterCatalog.FindMasterIndex(child.gameObject);

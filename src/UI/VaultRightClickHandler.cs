@@ -3,7 +3,7 @@ using UnityEngine.EventSystems;
 
 namespace Torrenix.CeniReload.UI;
 
-/// <summary>右键点击回调：用鼠标的玩家可以右键删除。</summary>
+/// <summary>右键点击回调：用鼠标的玩家可以右键锁定/解锁存档。</summary>
 internal class VaultRightClickHandler : MonoBehaviour, IPointerClickHandler
 {
     private System.Action? _onRightClick;
